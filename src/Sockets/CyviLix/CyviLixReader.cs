@@ -11,8 +11,8 @@ namespace CyviLix
         /* bei GH6 hier wird mit 8E1 gearbeitet */
         private static System.IO.Ports.SerialPort SynedorPort;
         private static System.Timers.Timer aTimer;
-        static private bool m_bDataRcv = false;
-        static private bool m_bComError = false;
+        static private volatile bool m_bDataRcv = false;
+        static private volatile bool m_bComError = false;
 
         /* status byte Response */
         static private UInt16 m_wPayLoadLen = 255;
