@@ -122,8 +122,8 @@ namespace CyviLix.Tests
             Assert.True(fail);
         }
 
+        /* The 9182 family (type 4) is decoded in ReadDeviceIdentifierDecodesBlock0 */
         [Theory]
-        [InlineData(5, "9182 / 20-51-11", 0xF0, 5)]
         [InlineData(6, "9146 / 20-11-11", 0xF2, 34)]
         [InlineData(7, "9162 / 13-11-14 Rev. C and higher", 0xF1, 69)]
         public void DeviceTypeDecidesNameAndFamily(int nPortNo, string sName, byte nFamily, byte nDeviceId)
