@@ -73,11 +73,8 @@ namespace CyviLixDevice
         {
             byte nCmd = aReq[2];
             int nLen = aReq[3];
-            byte nChk = 0;
-            for (int i = 0; i < aReq.Length - 1; i++)
-                nChk ^= aReq[i];
 
-            if (nChk != aReq[aReq.Length - 1])
+            if (Checksum(aReq) != aReq[aReq.Length - 1])
                 Reply(nCmd, 1, new byte[0]);
             else if ((nCmd >= 0xA0) && (nCmd < 0xC0))
                 return; /* Read of a block the device does not have: no answer */
@@ -110,9 +107,17 @@ namespace CyviLixDevice
             aMsg[3] = (byte)(aData.Length + 2);
             aMsg[4] = nStatus;
             aData.CopyTo(aMsg, 6);
-            for (int i = 0; i < aMsg.Length - 1; i++)
-                aMsg[aMsg.Length - 1] ^= aMsg[i];
+            aMsg[aMsg.Length - 1] = Checksum(aMsg);
             m_tMaster.Write(aMsg, 0, aMsg.Length);
+        }
+
+        /* CHK: XOR of every byte of the frame before it */
+        private static byte Checksum(byte[] aFrame)
+        {
+            byte nChk = 0;
+            for (int i = 0; i < aFrame.Length - 1; i++)
+                nChk ^= aFrame[i];
+            return nChk;
         }
 
         private byte[] ReadBytes(int nCount)
