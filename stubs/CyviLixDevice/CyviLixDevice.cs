@@ -31,6 +31,8 @@ namespace CyviLixDevice
 
         public string m_sLink;
         public string m_sPtsPath;
+        /* Bytes of each reply that are sent: fewer for a device that stops in the middle of its reply */
+        public int m_nReplyMax = int.MaxValue;
 
         public CyviLixDevice(int nPortNo, byte nDevType)
         {
@@ -108,7 +110,7 @@ namespace CyviLixDevice
             aMsg[4] = nStatus;
             aData.CopyTo(aMsg, 6);
             aMsg[aMsg.Length - 1] = Checksum(aMsg);
-            m_tMaster.Write(aMsg, 0, aMsg.Length);
+            m_tMaster.Write(aMsg, 0, Math.Min(aMsg.Length, m_nReplyMax));
         }
 
         /* CHK: XOR of every byte of the frame before it */

@@ -8,7 +8,8 @@ using Xunit;
 
 namespace CyviLix.Tests
 {
-    /* Each job of CyviLixReader against the device stand-in, started in this process on COM5 (type 4), COM6 (type 33) and COM7 (type 68) */
+    /* Each job of CyviLixReader against the device stand-in, started in this process on COM5 (type 4), COM6 (type 33),
+     * COM7 (type 68) and COM8 (type 4, sending only the first 4 bytes of each reply) */
     public class CyviLixReaderTests
     {
         static CyviLixReaderTests()
@@ -16,11 +17,13 @@ namespace CyviLix.Tests
             StartDevice(5, 4);
             StartDevice(6, 33);
             StartDevice(7, 68);
+            StartDevice(8, 4, 4);
         }
 
-        private static void StartDevice(int nPortNo, byte nDevType)
+        private static void StartDevice(int nPortNo, byte nDevType, int nReplyMax = int.MaxValue)
         {
             CyviLixDevice.CyviLixDevice tDevice = new CyviLixDevice.CyviLixDevice(nPortNo, nDevType);
+            tDevice.m_nReplyMax = nReplyMax;
             new Thread(tDevice.Run) { IsBackground = true }.Start();
         }
 
@@ -120,6 +123,8 @@ namespace CyviLix.Tests
             bool fail = false;
             Connected(5).ReadBlock(40, 16, ref fail);
             Assert.True(fail);
+            /* A reply cut short before the timeout */
+            Assert.Equal(-1, Connected(8).TwoWireCalibration(1));
         }
 
         /* The 9182 family (type 4) is decoded in ReadDeviceIdentifierDecodesBlock0 */

@@ -145,6 +145,8 @@ namespace CyviLix
                 m_wCntChar++;
                 m_sRcvMsg = AddByteToArray(m_sRcvMsg,(byte)SynedorPort.ReadByte());
             }
+            if (m_sRcvMsg == null)
+                return; /* nothing received yet */
             /* save (Check status and payload-length and data) */
             
             if(m_sRcvMsg.Length >= 4)
@@ -201,6 +203,9 @@ namespace CyviLix
 
             ResetTimer();
 
+            /* No complete reply before the timeout or a write error */
+            if (m_bDataRcv == false)
+                return null;
             return m_sRcvMsg;
         }
 
