@@ -136,7 +136,6 @@ namespace CyviLix
                             System.IO.Ports.SerialDataReceivedEventArgs e)
         {
             int cntBytes = 0;
-            byte[] buffer = new byte[1];
 
             /* Read the byte(s) waiting in the buffer. */
             cntBytes = SynedorPort.BytesToRead;
@@ -686,11 +685,11 @@ namespace CyviLix
             }
             else
             {
-                byte[] test = new byte[Source.Length + 1];
+                byte[] Result = new byte[Source.Length + 1];
                 for (int i = 0; i < Source.Length; i++)
-                    test[i] = Source[i];
-                test[Source.Length] = Add;
-                return test;
+                    Result[i] = Source[i];
+                Result[Source.Length] = Add;
+                return Result;
             }
         }
 
