@@ -3,7 +3,7 @@ using CyviLix;
 
 namespace CyviLixExample
 {
-    /* Example: identify a CyviLix transmitter on port COM<n> and run each of its jobs once */
+    /* Example: identify a CyviLix transmitter on port COM<n> and run each of its calls once */
     class Program
     {
         static int Main(string[] args)

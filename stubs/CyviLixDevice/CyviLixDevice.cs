@@ -41,7 +41,7 @@ namespace CyviLixDevice
             m_aBlocks[0][0] = nDevType;
             m_aBlocks[0][1] = 0x01;
             System.Text.Encoding.ASCII.GetBytes("A-02-15B" + "CYX-00004711").CopyTo(m_aBlocks[0], 2);
-            for (int i = 1; i < 32; i++)
+            for (int i = 1; i < m_aBlocks.Length; i++)
                 m_aBlocks[i] = new byte[16];
 
             int nFd = posix_openpt(O_RDWR | O_NOCTTY);

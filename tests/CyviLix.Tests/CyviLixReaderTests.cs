@@ -8,7 +8,7 @@ using Xunit;
 
 namespace CyviLix.Tests
 {
-    /* Each job of CyviLixReader against the device stand-in, started in this process on COM5 (type 4), COM6 (type 33),
+    /* Each public call of CyviLixReader against the device stand-in, started in this process on COM5 (type 4), COM6 (type 33),
      * COM7 (type 68) and COM8 (type 4, sending only the first 4 bytes of each reply) */
     public class CyviLixReaderTests
     {
